@@ -95,7 +95,7 @@ internal sealed class ImageEditorForm : Form
         _widthPicker.DropDownStyle = ComboBoxStyle.DropDownList;
         _widthPicker.AutoSize = false;
         _widthPicker.Width = 55;
-        _widthPicker.Items.AddRange("2", "4", "6", "10", "16", "24");
+        _widthPicker.Items.AddRange(["2", "4", "6", "10", "16", "24"]);
         _widthPicker.SelectedItem = "4";
         _toolbar.Items.Add(_widthPicker);
         _toolbar.Items.Add(new ToolStripSeparator());
@@ -110,7 +110,7 @@ internal sealed class ImageEditorForm : Form
         _zoomPicker.DropDownStyle = ComboBoxStyle.DropDownList;
         _zoomPicker.AutoSize = false;
         _zoomPicker.Width = 70;
-        _zoomPicker.Items.AddRange("25%", "50%", "75%", "100%", "125%", "150%", "200%");
+        _zoomPicker.Items.AddRange(["25%", "50%", "75%", "100%", "125%", "150%", "200%"]);
         _zoomPicker.SelectedItem = "100%";
         _zoomPicker.SelectedIndexChanged += (_, _) =>
         {
@@ -466,8 +466,8 @@ internal sealed class ImageEditorForm : Form
     /// gives valid pixels.
     /// </summary>
     private Point ToImagePoint(Point point) => new(
-        Math.Clamp((int)(point.X / _zoom), 0, _image.Width - 1),
-        Math.Clamp((int)(point.Y / _zoom), 0, _image.Height - 1));
+        Math.Max(0, Math.Min((int)(point.X / _zoom), _image.Width - 1)),
+        Math.Max(0, Math.Min((int)(point.Y / _zoom), _image.Height - 1)));
 
     private Point ToCanvasPoint(Point point) => new((int)(point.X * _zoom), (int)(point.Y * _zoom));
 

@@ -1,5 +1,6 @@
 using System.Drawing.Imaging;
 using Microsoft.Data.Sqlite;
+using MacKeyBridge;
 using ScreenRecorderLib;
 
 ApplicationConfiguration.Initialize();
@@ -11,7 +12,6 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }
 
