@@ -48,6 +48,21 @@ internal static class Ui
         open();
     }
 
+    // Mono's file and colour dialogs are forms of its own, and their field "owner" is the dialog.
+
+    public static void ChooseFile(Form form, string path)
+    {
+        var dialog = Field<CommonDialog>(form, "owner");
+        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Private)!.GetValue(dialog)!).Text = path;
+        ((Button)typeof(FileDialog).GetField("openSaveButton", Private)!.GetValue(dialog)!).PerformClick();
+    }
+
+    public static void ChooseColour(Form form, Color colour)
+    {
+        Field<ColorDialog>(form, "owner").Color = colour;
+        form.DialogResult = DialogResult.OK;
+    }
+
     /// <summary>Pumps messages until the condition holds, for at most 20 seconds.</summary>
     public static void WaitFor(Func<bool> condition)
     {
