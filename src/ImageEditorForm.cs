@@ -150,12 +150,9 @@ internal sealed class ImageEditorForm : Form
             // For InsertImage the file picker runs first. If it is cancelled and no picture was
             // loaded earlier, the tool is not selected.
             beforeSelect?.Invoke();
-            // CheckOnClick has already toggled this button. When no selection follows, the checked
-            // state can disagree with _tool until the next SelectTool.
-            if (tool != EditorTool.InsertImage || _insertImage is not null)
-            {
-                SelectTool(tool);
-            }
+            // CheckOnClick has already toggled this button, so the current tool is selected again
+            // when no picture is loaded, which puts the checked state back in step with _tool.
+            SelectTool(tool != EditorTool.InsertImage || _insertImage is not null ? tool : _tool);
         };
         _toolButtons[tool] = button;
         _toolbar.Items.Add(button);
