@@ -193,12 +193,12 @@ internal sealed class ImageEditorForm : Form
             return;
         }
 
-        // The previous picture is disposed before loading. If FromFile throws, _insertImage still
-        // refers to that disposed bitmap.
-        _insertImage?.Dispose();
         // The file is copied into a new Bitmap and the loaded image disposed right away, so the
         // file is not held open while the editor runs.
         using var image = Image.FromFile(dialog.FileName);
+        // The previous picture is disposed only once the new one has loaded, so a file that fails
+        // to load leaves it usable.
+        _insertImage?.Dispose();
         _insertImage = new Bitmap(image);
     }
 
