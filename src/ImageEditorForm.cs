@@ -360,8 +360,7 @@ internal sealed class ImageEditorForm : Form
 
     private void Crop(Rectangle region)
     {
-        // ToImagePoint already clamps points, so this only guards the far edge. FromLTRB excludes
-        // the right and bottom pixel.
+        // ToImagePoint already clamps points, so this only guards the far edge.
         region.Intersect(new Rectangle(Point.Empty, _image.Size));
         if (region.Width < 2 || region.Height < 2)
         {
@@ -460,11 +459,14 @@ internal sealed class ImageEditorForm : Form
 
     /// <summary>
     /// Truncating and clamping keep points inside the bitmap, so a drag that ends off-canvas still
-    /// gives valid pixels.
+    /// gives valid pixels. Crop and Pixelate regions leave out their right and bottom edge, so for
+    /// them a point may lie on the far edge, and a drag past it takes in the last column and row.
     /// </summary>
     private Point ToImagePoint(Point point) => new(
-        Math.Max(0, Math.Min((int)(point.X / _zoom), _image.Width - 1)),
-        Math.Max(0, Math.Min((int)(point.Y / _zoom), _image.Height - 1)));
+        Math.Max(0, Math.Min((int)(point.X / _zoom), _image.Width - FarEdgeInset)),
+        Math.Max(0, Math.Min((int)(point.Y / _zoom), _image.Height - FarEdgeInset)));
+
+    private int FarEdgeInset => _tool is EditorTool.Crop or EditorTool.Pixelate ? 0 : 1;
 
     private Point ToCanvasPoint(Point point) => new((int)(point.X * _zoom), (int)(point.Y * _zoom));
 
