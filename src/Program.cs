@@ -1,6 +1,6 @@
 using System.Drawing.Imaging;
-using Microsoft.Data.Sqlite;
 using MacKeyBridge;
+using Microsoft.Data.Sqlite;
 using ScreenRecorderLib;
 
 ApplicationConfiguration.Initialize();
