@@ -27,8 +27,8 @@ internal static class Ui
     }
 
     /// <summary>
-    /// Runs <paramref name="open"/>, which shows modal dialogs, while a timer hands each open
-    /// form other than the main one to <paramref name="answer"/> once.
+    /// Runs <paramref name="open"/>, which shows modal dialogs, while a timer hands each visible
+    /// modal form to <paramref name="answer"/> once.
     /// </summary>
     public static void Answer(Action open, Action<Form> answer)
     {
