@@ -134,9 +134,9 @@ VALUES($type, $path, $createdAt, $x, $y, $width, $height);
 
         public void StartRecording(Rectangle region, Screen screen)
         {
-            // A second start during a recording is ignored, and the current file and region are
-            // kept.
-            if (IsRecording) return;
+            // A second start during a recording, or while the last one is still finishing, is
+            // ignored, and the current file and region are kept.
+            if (IsRecording || _recorder is not null) return;
 
             var folder = Path.Combine(RootFolder, "Recordings");
             Directory.CreateDirectory(folder);
@@ -254,10 +254,10 @@ VALUES($type, $path, $createdAt, $x, $y, $width, $height);
 
         public void Dispose()
         {
-            // While recording, this only requests a stop and returns. The handler that runs when
-            // the recording ends disposes the recorder, so it is not disposed here while it is
-            // still finishing.
-            if (IsRecording)
+            // While recording, or while a stopped recording is still finishing, this only requests
+            // a stop and returns. The handler that runs when the recording ends disposes the
+            // recorder, so it is not disposed here while it is still finishing.
+            if (_recorder is not null)
             {
                 StopRecording();
                 return;

@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace MacKeyBridge.Tests;
@@ -41,5 +42,29 @@ public class CaptureServiceTests
         Assert.False(service.IsRecording);
         Assert.False(string.IsNullOrWhiteSpace(error));
         Assert.Equal(before, database.GetRecent(1).FirstOrDefault());
+    }
+
+    [Fact]
+    public void RecordingStillFinishingKeepsItsRowThroughAStartAndADispose()
+    {
+        using var database = new CaptureDatabase();
+        var service = new CaptureService(database);
+        using var finished = new ManualResetEventSlim();
+        service.RecordingFinished += _ => finished.Set();
+        service.StartRecording(new Rectangle(0, 0, 100, 100), Screen.PrimaryScreen);
+        var path = Ui.Field<string>(service, "_recordingPath");
+        Thread.Sleep(1000);
+
+        service.StopRecording();
+        service.StartRecording(new Rectangle(0, 0, 50, 50), Screen.PrimaryScreen);
+        service.Dispose();
+
+        Assert.True(finished.Wait(TimeSpan.FromSeconds(20)));
+        Assert.False(service.IsRecording);
+        using var command = Ui.Field<SqliteConnection>(database, "_connection").CreateCommand();
+        command.CommandText = "SELECT width FROM captures WHERE path = $path";
+        command.Parameters.AddWithValue("$path", path);
+        Assert.Equal(100L, command.ExecuteScalar());
+        Assert.True(new FileInfo(path).Length > 0);
     }
 }
