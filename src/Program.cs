@@ -115,9 +115,17 @@ VALUES($type, $path, $createdAt, $x, $y, $width, $height);
         public Bitmap CaptureScreenshot(Rectangle region)
         {
             var bitmap = new Bitmap(region.Width, region.Height, PixelFormat.Format32bppArgb);
-            using var graphics = Graphics.FromImage(bitmap);
-            graphics.CopyFromScreen(region.Location, Point.Empty, region.Size, CopyPixelOperation.SourceCopy);
-            return bitmap;
+            try
+            {
+                using var graphics = Graphics.FromImage(bitmap);
+                graphics.CopyFromScreen(region.Location, Point.Empty, region.Size, CopyPixelOperation.SourceCopy);
+                return bitmap;
+            }
+            catch
+            {
+                bitmap.Dispose();
+                throw;
+            }
         }
 
         public string SaveScreenshot(Bitmap bitmap, Rectangle region)
