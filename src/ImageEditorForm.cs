@@ -193,13 +193,20 @@ internal sealed class ImageEditorForm : Form
             return;
         }
 
-        // The file is copied into a new Bitmap and the loaded image disposed right away, so the
-        // file is not held open while the editor runs.
-        using var image = Image.FromFile(dialog.FileName);
-        // The previous picture is disposed only once the new one has loaded, so a file that fails
-        // to load leaves it usable.
-        _insertImage?.Dispose();
-        _insertImage = new Bitmap(image);
+        try
+        {
+            // The file is copied into a new Bitmap and the loaded image disposed right away, so the
+            // file is not held open while the editor runs.
+            using var image = Image.FromFile(dialog.FileName);
+            // The previous picture is disposed only once the new one has loaded, so a file that
+            // fails to load leaves it usable.
+            _insertImage?.Dispose();
+            _insertImage = new Bitmap(image);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, "Không mở được ảnh", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private void Canvas_MouseDown(object? sender, MouseEventArgs e)

@@ -107,9 +107,22 @@ public class ImageEditorTests
         var notAnImage = Path.GetTempFileName();
         File.WriteAllText(notAnImage, "not an image");
 
-        Assert.ThrowsAny<Exception>(() => ChoosePicture(editor, notAnImage));
+        var warned = false;
+        Ui.Answer(() => Select(editor, EditorTool.InsertImage), form =>
+        {
+            if (form.GetType().Name == "MessageBoxForm")
+            {
+                warned = true;
+                form.Close();
+            }
+            else
+            {
+                Ui.ChooseFile(form, notAnImage);
+            }
+        });
         Ui.Drag(Canvas(editor), new Point(20, 20), new Point(60, 60));
 
+        Assert.True(warned);
         Assert.Equal(Color.Blue.ToArgb(), Image(editor).GetPixel(40, 40).ToArgb());
     }
 
