@@ -144,7 +144,7 @@ VALUES($type, $path, $createdAt, $x, $y, $width, $height);
         {
             // A second start during a recording, or while the last one is still finishing, is
             // ignored, and the current file and region are kept.
-            if (IsRecording || _recorder is not null) return;
+            if (_recorder is not null) return;
 
             var folder = Path.Combine(RootFolder, "Recordings");
             Directory.CreateDirectory(folder);
